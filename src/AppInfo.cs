@@ -16,6 +16,7 @@ namespace FolderOrg
         public const bool Store = false;
         public const string HomeUrl = "https://apps.example";
         public const string VersionUrl = "https://apps.example/folderorg/version.json";
+        public const string ReportPostUrl = HomeUrl + "/folderorg/report";
         public const string PageUrl = "https://apps.example/apps/folderorg/";
         public const string HowtoUrl = "https://apps.example/apps/folderorg/#howto";
         public const string QnaUrl = "https://apps.example/qna/?cat=folderorg";
@@ -26,6 +27,11 @@ namespace FolderOrg
         {
             // An IZ_UPDATE_URL environment variable overrides the built-in version URL when set.
             get { return Environment.GetEnvironmentVariable("IZ_UPDATE_URL") ?? VersionUrl; }
+        }
+        public static string ReportUrl
+        {
+            // An IZ_REPORT_URL environment variable overrides the built-in report URL when set.
+            get { return Environment.GetEnvironmentVariable("IZ_REPORT_URL") ?? ReportPostUrl; }
         }
 
         public static readonly Color Accent = Color.FromArgb(196, 86, 18);
