@@ -299,6 +299,8 @@ namespace FolderOrg
         /// </summary>
         public static RunResult Run(string target, List<PlanItem> items)
         {
+            // Normalized as Plan does, so EnsureDir stops at target and never marks its parents.
+            target = Norm(Path.GetFullPath(target));
             var res = new RunResult();
             var log = new List<string>();
             var createdDirs = new List<string>();   // 되돌릴 때 이 기록으로 세운 폴더만 치우기 위해

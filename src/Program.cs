@@ -111,7 +111,7 @@ namespace FolderOrg
                         case "oldaction": st.OldAction = (OldAction)Enum.Parse(typeof(OldAction), val, true); break;
                         // Path.Combine throws when dir has not been given yet; the catch below
                         // turns that into an ERROR line and counts it as a failure.
-                        case "uncheck": locked.Add(Path.Combine(scanDir, val)); break;
+                        case "uncheck": locked.Add(Path.GetFullPath(Path.Combine(scanDir, val))); break;
 
                         case "plan":
                             last = Organizer.Plan(scanDir, st, Rules.Load(), locked);
