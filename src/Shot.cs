@@ -29,9 +29,11 @@ namespace FolderOrg
             {
                 f.ClientSize = size;
                 await Task.Delay(1500);            // 목록·글꼴이 다 그려질 때까지
-                using (var bmp = new Bitmap(f.Width, f.Height))
+                // 화면에 그려진 그대로 옮겨 온다(DrawToBitmap은 Mono에서 빈 그림을 준다).
+                using (var bmp = new Bitmap(f.ClientSize.Width, f.ClientSize.Height))
                 {
-                    f.DrawToBitmap(bmp, new Rectangle(Point.Empty, f.Size));
+                    using (var g = Graphics.FromImage(bmp))
+                        g.CopyFromScreen(f.PointToScreen(Point.Empty), Point.Empty, f.ClientSize);
                     Directory.CreateDirectory(Dir);
                     bmp.Save(Path.Combine(Dir, f.GetType().Name + ".png"), ImageFormat.Png);
                 }
