@@ -17,7 +17,7 @@ namespace FolderOrg.Tests
     {
         protected readonly string Root = Path.Combine(Path.GetTempPath(), "fo-test-" + Guid.NewGuid().ToString("N"));
         protected readonly string Dir;
-        protected static readonly string Exe = typeof(Organizer).Assembly.Location;
+        protected static readonly string Exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "FolderOrg.exe");
         protected static readonly string Stubs = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(Exe), "..", "..", "..", "..", "stubs"));
 
         protected TestBase()
