@@ -29,12 +29,19 @@ namespace FolderOrg.Tests
             Environment.SetEnvironmentVariable("IZ_UPDATE_URL", "http://127.0.0.1:9/version.json");
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "xdg"));
             Environment.SetEnvironmentVariable("IZ_EXPLORER_LOG", Path.Combine(Root, "explorer.txt"));
+            Environment.SetEnvironmentVariable("IZ_WATCH_SEC", null);
+            Environment.SetEnvironmentVariable("IZ_STARTUP_SEC", null);
+            // The forms' awaits come back through this thread's message loop, which Pump runs.
+            System.Threading.SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
         }
 
         public void Dispose()
         {
             foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
+            {
+                f.Close();
                 f.Dispose();
+            }
             try { Directory.Delete(Root, true); } catch { }
         }
 

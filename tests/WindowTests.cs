@@ -1,0 +1,109 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using Xunit;
+
+namespace FolderOrg.Tests
+{
+    // The main window and the tray, started as Program starts them: through TrayApp.
+    public class WindowTests : TestBase
+    {
+        private MainForm Open(string folder)
+        {
+            new TrayApp(Settings.Load(), folder, false, false);
+            return Application.OpenForms.OfType<MainForm>().Single();
+        }
+
+        private static bool HasLabel(Control f, string start)
+        {
+            return Find<Label>(f, l => l.Text.StartsWith(start)) != null;
+        }
+
+        [Fact]
+        public void WindowPreviewsSortsKeepsUncheckedAndUndoes()
+        {
+            Make("a.pdf"); Make("b.png"); Make("keep.txt");
+            var main = Open(Dir);
+            var list = Find<ListView>(main);
+            Pump(() => list.Items.Count == 3);
+            var keep = list.Items.Cast<ListViewItem>().Single(i => i.Text == "keep.txt");
+            Assert.Equal("문서", keep.SubItems[3].Text);
+            keep.Checked = false;
+
+            Button(main, "정리").PerformClick();
+            Pump(() => HasLabel(main, "옮김 2 · 휴지통 0 · 실패 0 · 뺌 1"));
+            Assert.True(File.Exists(Path.Combine(Dir, "문서", "a.pdf")));
+            Assert.True(File.Exists(Path.Combine(Dir, "사진", "b.png")));
+            Assert.True(File.Exists(Path.Combine(Dir, "keep.txt")));
+
+            Button(main, "되돌리기").PerformClick();
+            Pump(() => HasLabel(main, "2개를 원래 자리로"));
+            Assert.Equal(new[] { "a.pdf", "b.png", "keep.txt" }, Directory.GetFileSystemEntries(Dir).Select(Path.GetFileName).OrderBy(n => n));
+            Assert.False(Button(main, "되돌리기").Enabled);
+        }
+
+        [Fact]
+        public void RefusedFolderShowsWhyAndCannotBeSorted()
+        {
+            string missing = Path.Combine(Root, "missing");
+            var main = Open(missing);
+            Assert.True(HasLabel(main, Organizer.CheckTarget(missing)));
+            Assert.False(Button(main, "정리").Enabled);
+        }
+
+        [Fact]
+        public void ChangedSettingIsSavedAndPreviewMadeAgain()
+        {
+            Directory.CreateDirectory(Path.Combine(Dir, "sub"));
+            var main = Open(Dir);
+            var list = Find<ListView>(main);
+            Pump(() => list.Items.Count == 1 && list.Items[0].SubItems[4].Text == "하위 폴더 · 그대로 둠");
+            Find<CheckBox>(main, c => c.Text == "하위 폴더도 옮기기").Checked = true;
+            Assert.True(Settings.Load().MoveSubfolders);
+            Pump(() => list.Items.Count == 1 && list.Items[0].SubItems[3].Text == "폴더");
+        }
+
+        [Fact]
+        public void SecondStartHandsItsFolderToTheFirstAndEnds()
+        {
+            string d2 = Path.Combine(Root, "D2");
+            Directory.CreateDirectory(d2);
+            var main = Open(Dir);
+            Pump(() => false == string.IsNullOrEmpty(Find<TextBox>(main).Text));
+            System.Threading.Thread.Sleep(300);
+            Assert.Equal(0, RunExe(out string _, "--folder", d2));
+            // Earlier tests' TrayApps listen in this process too, so any of its windows may take it.
+            Pump(() => Application.OpenForms.OfType<MainForm>().Any(f => Find<TextBox>(f).Text == d2));
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            Assert.Equal(0, RunExe(out string _, "--tray"));
+            Assert.True(watch.Elapsed.TotalSeconds < 5);
+        }
+
+        [Fact]
+        public void WatchedFolderSortsANewFileAndTheToastUndoes()
+        {
+            Environment.SetEnvironmentVariable("IZ_WATCH_SEC", "1");
+            new TrayApp(new Settings { AutoWatch = true, Target = Dir }, null, true, false);
+            Pump(() => { System.Threading.Thread.Sleep(50); return true; });
+            Make("new.pdf");
+            Pump(() => File.Exists(Path.Combine(Dir, "문서", "new.pdf")) && Application.OpenForms.OfType<Toast>().Any());
+            Button(Application.OpenForms.OfType<Toast>().Single(), "되돌리기").PerformClick();
+            Assert.True(File.Exists(Path.Combine(Dir, "new.pdf")));
+        }
+
+        [Fact]
+        public void StartupSortsOnceShowsTheToastAndEnds()
+        {
+            Environment.SetEnvironmentVariable("IZ_STARTUP_SEC", "1");
+            Make("a.pdf");
+            var tray = new TrayApp(new Settings { AutoStart = true, Target = Dir }, null, true, true);
+            bool ended = false;
+            tray.ThreadExit += delegate { ended = true; };
+            Pump(() => Application.OpenForms.OfType<Toast>().Any());
+            Assert.True(File.Exists(Path.Combine(Dir, "문서", "a.pdf")));
+            Assert.False(ended);
+            Pump(() => ended, 30);
+        }
+    }
+}
