@@ -35,7 +35,7 @@ namespace FolderOrg.Tests
             System.Threading.SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
         }
 
-        public void Dispose()
+        public virtual void Dispose()
         {
             foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
             {
