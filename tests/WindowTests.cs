@@ -105,5 +105,32 @@ namespace FolderOrg.Tests
             Assert.False(ended);
             Pump(() => ended, 30);
         }
+
+        [Fact]
+        public void ClosingWhileBusyAsksAndNoKeepsTheWindow()
+        {
+            var tray = new TrayApp(Settings.Load(), Dir, false, false);
+            var main = Application.OpenForms.OfType<MainForm>().Single();
+            tray.Busy = true;
+            string asked = null;
+            var answer = new Timer { Interval = 300 };
+            answer.Tick += delegate
+            {
+                var box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != main);
+                if (box == null) return;
+                answer.Stop();
+                asked = box.Text;
+                box.Controls.OfType<Button>().Last().PerformClick();     // [아니요]: 계속
+            };
+            answer.Start();
+            try
+            {
+                main.Close();
+                Assert.Equal(AppInfo.Name, asked);
+                Assert.False(main.IsDisposed);
+                Assert.True(main.Visible);
+            }
+            finally { tray.Busy = false; }
+        }
     }
 }
