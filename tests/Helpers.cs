@@ -93,6 +93,23 @@ namespace FolderOrg.Tests
             }
         }
 
+        /// <summary>Once a form that match finds is open (a modal dialog), hands it to answer.</summary>
+        protected static Func<bool> Answer(Func<Form, bool> match, Action<Form> answer)
+        {
+            bool done = false;
+            var t = new Timer { Interval = 200 };
+            t.Tick += delegate
+            {
+                var f = Application.OpenForms.Cast<Form>().FirstOrDefault(match);
+                if (f == null) return;
+                t.Stop();
+                done = true;
+                answer(f);
+            };
+            t.Start();
+            return () => done;
+        }
+
         protected static T Find<T>(Control root, Func<T, bool> match = null) where T : Control
         {
             foreach (Control c in root.Controls)

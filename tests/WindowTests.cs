@@ -113,16 +113,11 @@ namespace FolderOrg.Tests
             var main = Application.OpenForms.OfType<MainForm>().Single();
             tray.Busy = true;
             string asked = null;
-            var answer = new Timer { Interval = 300 };
-            answer.Tick += delegate
+            Answer(f => f != main, box =>
             {
-                var box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != main);
-                if (box == null) return;
-                answer.Stop();
                 asked = box.Text;
                 box.Controls.OfType<Button>().Last().PerformClick();     // [아니요]: 계속
-            };
-            answer.Start();
+            });
             try
             {
                 main.Close();
@@ -131,6 +126,36 @@ namespace FolderOrg.Tests
                 Assert.True(main.Visible);
             }
             finally { tray.Busy = false; }
+        }
+
+        [Fact]
+        public void StopDropsTheScanBeforeAnythingMoves()
+        {
+            // Plan waits on a named pipe until something writes to it, which holds the scan there.
+            Make("a.pdf");
+            string fifo = Path.Combine(Dir, "pipe.pdf");
+            System.Diagnostics.Process.Start("mkfifo", "\"" + fifo + "\"").WaitForExit();
+            bool hold = true;
+            Action release = () => System.Threading.Tasks.Task.Run(() => { using (File.OpenWrite(fifo)) { } });
+            var main = Open(Dir);
+            release();
+            var list = Find<ListView>(main);
+            Pump(() => list.Items.Count == 2);
+
+            Button(main, "정리").PerformClick();
+            Button(main, "멈춤").PerformClick();
+            System.Threading.Tasks.Task.Run(() => { while (hold) using (File.OpenWrite(fifo)) { } });
+            try
+            {
+                Pump(() => HasLabel(main, "멈췄습니다. 아무것도 옮기지 않았습니다."));
+                Assert.True(File.Exists(Path.Combine(Dir, "a.pdf")));
+                Assert.Null(Organizer.Last());
+            }
+            finally
+            {
+                hold = false;
+                System.Threading.Tasks.Task.Run(() => { using (File.OpenRead(fifo)) { } });
+            }
         }
     }
 }
