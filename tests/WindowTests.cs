@@ -131,30 +131,24 @@ namespace FolderOrg.Tests
         [Fact]
         public void StopDropsTheScanBeforeAnythingMoves()
         {
-            // Plan waits on a named pipe until something writes to it, which holds the scan there.
+            // Plan waits on a named pipe while nothing holds it open for writing, which holds the
+            // scan there; a read-write handle (which never waits) lets it go on.
             Make("a.pdf");
             string fifo = Path.Combine(Dir, "pipe.pdf");
             System.Diagnostics.Process.Start("mkfifo", "\"" + fifo + "\"").WaitForExit();
-            bool hold = true;
-            Action release = () => System.Threading.Tasks.Task.Run(() => { using (File.OpenWrite(fifo)) { } });
+            Func<FileStream> release = () => new FileStream(fifo, FileMode.Open, FileAccess.ReadWrite);
             var main = Open(Dir);
-            release();
             var list = Find<ListView>(main);
-            Pump(() => list.Items.Count == 2);
+            using (release())
+                Pump(() => list.Items.Count == 2);
 
             Button(main, "정리").PerformClick();
             Button(main, "멈춤").PerformClick();
-            System.Threading.Tasks.Task.Run(() => { while (hold) using (File.OpenWrite(fifo)) { } });
-            try
+            using (release())
             {
                 Pump(() => HasLabel(main, "멈췄습니다. 아무것도 옮기지 않았습니다."));
                 Assert.True(File.Exists(Path.Combine(Dir, "a.pdf")));
                 Assert.Null(Organizer.Last());
-            }
-            finally
-            {
-                hold = false;
-                System.Threading.Tasks.Task.Run(() => { using (File.OpenRead(fifo)) { } });
             }
         }
     }
