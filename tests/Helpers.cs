@@ -17,8 +17,15 @@ namespace FolderOrg.Tests
     {
         protected readonly string Root = Path.Combine(Path.GetTempPath(), "fo-test-" + Guid.NewGuid().ToString("N"));
         protected readonly string Dir;
+        private readonly List<Timer> answering = new List<Timer>();
         protected static readonly string Exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "FolderOrg.exe");
         protected static readonly string Stubs = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(Exe), "..", "..", "..", "..", "stubs"));
+
+        static TestBase()
+        {
+            // A handler keeps Mono from showing its error dialog for an exception in a posted call.
+            Application.ThreadException += delegate { };
+        }
 
         protected TestBase()
         {
@@ -37,6 +44,7 @@ namespace FolderOrg.Tests
 
         public virtual void Dispose()
         {
+            answering.ForEach(t => t.Dispose());
             foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
             {
                 f.Close();
@@ -93,21 +101,21 @@ namespace FolderOrg.Tests
             }
         }
 
-        /// <summary>Once a form that match finds is open (a modal dialog), hands it to answer.</summary>
-        protected static Func<bool> Answer(Func<Form, bool> match, Action<Form> answer)
+        /// <summary>Hands each shown form that match finds (a modal dialog) to answer; returns how many were.</summary>
+        protected Func<int> Answer(Func<Form, bool> match, Action<Form> answer)
         {
-            bool done = false;
+            int count = 0;
             var t = new Timer { Interval = 200 };
+            answering.Add(t);
             t.Tick += delegate
             {
-                var f = Application.OpenForms.Cast<Form>().FirstOrDefault(match);
+                var f = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.Visible && match(x));
                 if (f == null) return;
-                t.Stop();
-                done = true;
+                count++;
                 answer(f);
             };
             t.Start();
-            return () => done;
+            return () => count;
         }
 
         protected static T Find<T>(Control root, Func<T, bool> match = null) where T : Control

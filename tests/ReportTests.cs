@@ -96,27 +96,20 @@ namespace FolderOrg.Tests
         public void UpdateCheckShowsTheNewerVersion()
         {
             File.WriteAllText(Path.Combine(Root, "srv", "version.json"), "{ \"version\": \"1.0.2.0\" }");
+            new TrayApp(Settings.Load(), Dir, false, false);
+            var main = System.Windows.Forms.Application.OpenForms.OfType<MainForm>().Single();
+            // The first window of a process checks once by itself, against nothing here.
+            var until = DateTime.Now.AddSeconds(1);
+            Pump(() => DateTime.Now > until);
             Environment.SetEnvironmentVariable("IZ_UPDATE_URL", url.Replace("report", "version.json"));
-            MainForm main = null;
             string said = null;
-            Func<Func<bool>> answer = () => Answer(f => !(f is MainForm), d =>
+            var answered = Answer(f => !(f is MainForm), d =>
             {
                 said = Find<System.Windows.Forms.Label>(d).Text;
                 Button(d, "나중에").PerformClick();
             });
-            var answered = answer();
-            new TrayApp(Settings.Load(), Dir, false, false);
-            main = System.Windows.Forms.Application.OpenForms.OfType<MainForm>().Single();
-            // The first window of a process also checks once by itself; that dialog is answered first.
-            var until = DateTime.Now.AddSeconds(1);
-            Pump(() => DateTime.Now > until);
-            if (answered())
-            {
-                Assert.StartsWith("새 버전 V1.0.2.0이 있습니다.", said);
-                answered = answer();
-            }
             Button(main, "새 버전 확인").PerformClick();
-            Pump(answered);
+            Pump(() => answered() > 0);
             Assert.StartsWith("새 버전 V1.0.2.0이 있습니다.", said);
         }
     }

@@ -34,7 +34,7 @@ namespace FolderOrg.Tests
                 var main = Application.OpenForms.OfType<MainForm>().Single();
                 var answered = Answer(f => f is MenuNoticeForm, n => Button(n, "탐색기 다시 시작").PerformClick());
                 Find<CheckBox>(main, c => c.Text == "탐색기 우클릭 메뉴").Checked = true;
-                Assert.True(answered());
+                Assert.Equal(1, answered());
                 Assert.Equal(AppInfo.ExePath, ShellMenu.RegisteredExe());
                 Pump(() => File.Exists(Path.Combine(Root, "explorer.txt")));
                 Assert.Equal(new[] { "(start)" }, File.ReadAllLines(Path.Combine(Root, "explorer.txt")));
