@@ -270,11 +270,13 @@ namespace FolderOrg
         public void ShowToast(string head, string body, string folder)
         {
             // Only one notice exists at a time; the older one is closed before the new one is
-            // made.
-            try { if (toast != null) toast.Close(); } catch { }
-            toast = new Toast(head, body, delegate { UndoFromToast(); },
-                              delegate { Ui.OpenFolder(folder); });
-            toast.FormClosed += delegate { toast = null; CheckExit(); };
+            // made. It is let go first, so its close neither clears the new one nor quits.
+            Toast old = toast;
+            toast = null;
+            try { if (old != null) old.Close(); } catch { }
+            Toast t = toast = new Toast(head, body, delegate { UndoFromToast(); },
+                                        delegate { Ui.OpenFolder(folder); });
+            toast.FormClosed += delegate { if (toast != t) return; toast = null; CheckExit(); };
             toast.Show();
         }
 

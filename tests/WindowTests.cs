@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 
@@ -101,7 +102,14 @@ namespace FolderOrg.Tests
             bool ended = false;
             tray.ThreadExit += delegate { ended = true; };
             Pump(() => Application.OpenForms.OfType<Toast>().Any());
+            var first = Application.OpenForms.OfType<Toast>().Single();
             Assert.True(File.Exists(Path.Combine(Dir, "문서", "a.pdf")));
+            Assert.False(ended);
+            // 지금 정리 from the tray while the notice shows: the new notice replaces it and keeps the app.
+            Make("b.png");
+            var icon = (NotifyIcon)typeof(TrayApp).GetField("icon", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(tray);
+            icon.ContextMenuStrip.Items[1].PerformClick();
+            Pump(() => Application.OpenForms.OfType<Toast>().Any(t => t != first));
             Assert.False(ended);
             Pump(() => ended, 30);
         }
