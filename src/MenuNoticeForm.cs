@@ -19,7 +19,8 @@ namespace FolderOrg
             SuspendLayout();
             Ui.AutoScale(this);
             Text = "I'z Folder Organizer";
-            Icon = AppInfo.AppIcon;
+            Icon icon = Icon = AppInfo.AppIcon;
+            Disposed += delegate { icon.Dispose(); };   // AppIcon은 부른 쪽이 치운다
             Font = Ui.Font;
             BackColor = Color.White;
             FormBorderStyle = FormBorderStyle.FixedDialog;

@@ -162,7 +162,7 @@ namespace FolderOrg
                             sb.AppendLine("autorun=" + (AutoRun.RegisteredCommand() ?? "(none)"));
                             break;
                         case "edition":
-                            sb.AppendLine("edition=" + AppInfo.Edition + "\tversion=1.0.1.1"
+                            sb.AppendLine("edition=" + AppInfo.Edition + "\tversion=" + AppInfo.Version
                                           + "\texe=" + AppInfo.ExePath + "\tdata=" + AppInfo.DataDir);
                             break;
                         case "defaults":
