@@ -24,7 +24,8 @@ namespace FolderOrg
             SuspendLayout();
             Ui.AutoScale(this);
             Text = "문제 보고 - " + AppInfo.Name;
-            Icon = AppInfo.AppIcon;
+            Icon icon = Icon = AppInfo.AppIcon;
+            Disposed += delegate { icon.Dispose(); };   // AppIcon은 부른 쪽이 치운다
             Font = Ui.Font;
             BackColor = Color.White;
             StartPosition = FormStartPosition.CenterParent;
