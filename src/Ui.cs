@@ -115,11 +115,12 @@ namespace FolderOrg
 
         public static void ShowNewVersion(System.Windows.Forms.IWin32Window owner, string version)
         {
+            using (Icon icon = AppInfo.AppIcon)   // AppIcon은 부른 쪽이 치운다
             using (Form f = new Form { Text = "I'z Folder Organizer", Font = Font,
                 FormBorderStyle = FormBorderStyle.FixedDialog, StartPosition = FormStartPosition.CenterParent,
                 MinimizeBox = false, MaximizeBox = false, ShowInTaskbar = false,
                 AutoScaleDimensions = new SizeF(96f, 96f), AutoScaleMode = AutoScaleMode.Dpi,
-                ClientSize = new Size(380, 130), Icon = AppInfo.AppIcon })
+                ClientSize = new Size(380, 130), Icon = icon })
             {
                 Label m = new Label { Text = "새 버전 V" + version + "이 있습니다.\n"
                     + "홈페이지에서 내려받을 수 있습니다. (지금 버전 " + AppInfo.VersionText + ")",
