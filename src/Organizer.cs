@@ -144,7 +144,7 @@ namespace FolderOrg
             // Rule folder names are trimmed here because Plan compares them trimmed when it builds
             // destinations.
             return new HashSet<string>(rules.Select(r => r.Folder.Trim()), StringComparer.OrdinalIgnoreCase)
-                   { "폴더", "오래된 파일", "기타" };
+                   { Rules.SubfolderName, Rules.OldName, Rules.OtherName };
         }
         public static bool IsOwnFolder(string dir, HashSet<string> own)
         {
@@ -220,8 +220,8 @@ namespace FolderOrg
                     { it.Recycle = true; it.DestText = "휴지통"; }
                     else
                     {
-                        it.Dest = Path.Combine(target, "오래된 파일");
-                        it.DestText = "오래된 파일";
+                        it.Dest = Path.Combine(target, Rules.OldName);
+                        it.DestText = Rules.OldName;
                     }
                     continue;
                 }
@@ -233,7 +233,7 @@ namespace FolderOrg
                 string rel;
                 if (s.Sort == SortMode.Day) rel = ymd;
                 else if (s.Sort == SortMode.Month) rel = ym;
-                else if (isDir) rel = s.Sort == SortMode.Type ? "폴더" : Path.Combine("폴더", ym);
+                else if (isDir) rel = s.Sort == SortMode.Type ? Rules.SubfolderName : Path.Combine(Rules.SubfolderName, ym);
                 else
                 {
                     // The first enabled rule listing the extension wins; a file with no extension

@@ -210,7 +210,7 @@ namespace FolderOrg
             // The 3-second window after a sort or undo drops the events caused by the app's own
             // moves.
             if (Busy || DateTime.Now < ignoreUntil || watcher == null) return;
-            if (string.IsNullOrEmpty(name) || name == ".izclean") return;
+            if (string.IsNullOrEmpty(name) || name == Organizer.Marker) return;
             if (Organizer.OwnNames(Rules.Load()).Contains(name)) return;   // 방금 내가 만든 폴더
             // Not restarted when already running, so a steady stream of changes cannot push the
             // sort back forever.

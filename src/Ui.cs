@@ -113,7 +113,7 @@ namespace FolderOrg
             }
         }
 
-        public static void ShowNewVersion(System.Windows.Forms.IWin32Window owner, string version)
+        public static void ShowNewVersion(IWin32Window owner, string version)
         {
             using (Icon icon = AppInfo.AppIcon)   // AppIcon은 부른 쪽이 치운다
             using (Form f = new Form { Text = "I'z Folder Organizer", Font = Font,
@@ -188,7 +188,7 @@ namespace FolderOrg
                 WebRequest r = WebRequest.Create(u);
                 r.Timeout = 4000;
                 HttpWebRequest h = r as HttpWebRequest;
-                if (h != null) { h.ReadWriteTimeout = 4000; h.UserAgent = "IzFolderOrganizer/1.0.1.1"; }
+                if (h != null) { h.ReadWriteTimeout = 4000; h.UserAgent = "IzFolderOrganizer/" + AppInfo.Version; }
                 using (WebResponse resp = r.GetResponse())
                 using (System.IO.StreamReader sr = new System.IO.StreamReader(resp.GetResponseStream()))
                 {
@@ -196,7 +196,7 @@ namespace FolderOrg
                     Match m = Regex.Match(sr.ReadToEnd(), "\"version\"\\s*:\\s*\"([0-9.]+)\"");
                     if (!m.Success) return null;
                     ok = true;
-                    return new Version(m.Groups[1].Value) > new Version("1.0.1.1") ? m.Groups[1].Value : null;
+                    return new Version(m.Groups[1].Value) > new Version(AppInfo.Version) ? m.Groups[1].Value : null;
                 }
             }
             catch { return null; }
