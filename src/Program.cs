@@ -157,8 +157,7 @@ namespace FolderOrg
                             // This builds a throwaway Settings in which only AutoWatch is set, so
                             // the autorun entry is synced from that flag alone and the saved
                             // settings are left untouched.
-                            var t0 = new Settings { AutoWatch = val == "on" };
-                            AutoRun.Sync(t0);
+                            AutoRun.Sync(new Settings { AutoWatch = val == "on" });
                             sb.AppendLine("autorun=" + (AutoRun.RegisteredCommand() ?? "(none)"));
                             break;
                         case "edition":

@@ -32,7 +32,7 @@ namespace FolderOrg
             invoker.CreateControl();
             // Reading Handle forces the window to exist, so BeginInvoke in Post works before any
             // form is shown. Watcher and listener threads rely on this.
-            var _ = invoker.Handle;
+            _ = invoker.Handle;
             var menu = new ContextMenuStrip { Font = Ui.Font };
             menu.Items.Add("열기", null, delegate { ShowMain(null); });
             menu.Items.Add("지금 정리", null, async delegate { await AutoSort(false); });
@@ -253,7 +253,7 @@ namespace FolderOrg
             if (r.Total > 0)
             {
                 string head = (byWatch ? "새 파일 " : "파일 ") + r.Total + "개를 정리했습니다";
-                string body = r.FirstName + " → " + (r.FirstDest == "휴지통" ? "휴지통" : r.FirstDest)
+                string body = r.FirstName + " → " + r.FirstDest
                     + (r.Total > 1 ? string.Format(" 외 {0}개", r.Total - 1) : "")
                     + (r.Failed > 0 ? string.Format(" · 실패 {0}", r.Failed) : "");
                 ShowToast(head, body, target);
@@ -292,10 +292,9 @@ namespace FolderOrg
             // Restored paths go into keepHere, which Plan receives, so the next automatic sort
             // does not move them again.
             Keep(u);
-            string msg = "되돌렸습니다";
             string body = string.Format("{0}개를 원래 자리로", u.Restored)
                 + (u.Missing + u.Failed > 0 ? string.Format(" · 못 찾음 {0}", u.Missing + u.Failed) : "");
-            if (toast != null) toast.ShowDone(msg, body);
+            if (toast != null) toast.ShowDone("되돌렸습니다", body);
             if (main != null) main.AfterAutoSort();
         }
 
